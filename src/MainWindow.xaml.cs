@@ -94,7 +94,7 @@ namespace MassLynxSampleMonitor
                                 {
                                     return false;
                                 }
-                                var index = (s.Value.Value.panel - 1) * ConfigSettings.CurrentSettings.PanelColumns * ConfigSettings.CurrentSettings.PanelColumns
+                                var index = (s.Value.Value.panel - 1) * ConfigSettings.CurrentSettings.PanelRows * ConfigSettings.CurrentSettings.PanelColumns
                                     + (s.Value.Value.row - 1) * ConfigSettings.CurrentSettings.PanelColumns
                                     + s.Value.Value.column - 1;
                                 // An index past the end of the cached array counts as
@@ -704,8 +704,8 @@ namespace MassLynxSampleMonitor
                     var countSelectedQueue = _samplePanels.Where(s => s.LockedSPL == splValue && s.ExpireTime.HasValue)
                         .Union(splGroup)
                         .Count();
-                    //数量必须小于最大可锁定数量
-                    if (countSelectedQueue < ConfigSettings.CurrentSettings.MaxLockCount)
+                    //数量不能超过最大可锁定数量
+                    if (countSelectedQueue <= ConfigSettings.CurrentSettings.MaxLockCount)
                     {
                         HandleLockProcess(selectedCells);
                     }
