@@ -26,6 +26,7 @@ public partial class App : Application, IDisposable
     private H.NotifyIcon.TaskbarIcon? _trayIcon;
     private MainWindow? _mainWindow;
     private Mutex? _appMutex;
+    private bool _ownsAppMutex;
     
     public string GetString(string key)
     {
@@ -182,7 +183,7 @@ public partial class App : Application, IDisposable
                     ReadConfigFile();
 
                     // Inside do-while, continue jumps to the loop condition. The loop ends once
-                    // settings exist or a shutdown has set ExitConfirmed.
+                    // a main window exists or a shutdown has set ExitConfirmed.
                     if (ConfigSettings.CurrentSettings is null)
                         continue;
 
@@ -200,7 +201,7 @@ public partial class App : Application, IDisposable
                         ShutdownApplication();
                 }
 
-            } while (ConfigSettings.CurrentSettings is null && !ExitConfirmed);
+            } while (_mainWindow is null && !ExitConfirmed);
         }
 
         if (ExitConfirmed) return;
@@ -280,6 +281,7 @@ public partial class App : Application, IDisposable
                     _appMutex.ReleaseMutex();
                 }
 
+                _ownsAppMutex = createdNew;
                 return createdNew;
             }
             else
@@ -357,8 +359,8 @@ public partial class App : Application, IDisposable
         {
             try
             {
-                // 检查当前线程是否持有互斥体
-                if (_appMutex.WaitOne(0))
+                // 仅释放单例检查时获得的所有权（WaitOne 会再次获取，不能用来检查）
+                if (_ownsAppMutex)
                 {
                     _appMutex.ReleaseMutex();
                 }
