@@ -368,8 +368,8 @@ namespace MassLynxSampleMonitor
         private void OnQueuedTextBlockClick(object sender, MouseButtonEventArgs e)
         {
             var textBlock = (TextBlock)sender;
-            var piar = (Tuple<string, SampleCell[]>)textBlock.Tag;
-            HandleSelection(piar.Item2);
+            var pair = (Tuple<string, SampleCell[]>)textBlock.Tag;
+            HandleSelection(pair.Item2);
         }
 
         private void OnQueuedTextBlockMouseEnter(object sender, MouseEventArgs e)
@@ -637,7 +637,7 @@ namespace MassLynxSampleMonitor
             // 更新所有按钮的选择状态
             foreach (var panelCell in this._samplePanels)
             {
-                panelCell.ButtonSelected = panelCell.TestRectInsects(selectionRect, MainGrid);
+                panelCell.ButtonSelected = panelCell.TestRectIntersects(selectionRect, MainGrid);
             }
         }
 
@@ -653,7 +653,7 @@ namespace MassLynxSampleMonitor
             );
 
             // 收集选中的样品盘
-            return _samplePanels.Where(cell => cell.TestRectInsects(selectionRect, MainGrid));
+            return _samplePanels.Where(cell => cell.TestRectIntersects(selectionRect, MainGrid));
         }
 
         private void HandleSelection(IEnumerable<SampleCell> selectedCells)

@@ -167,7 +167,7 @@ namespace MassLynxSampleMonitor
                 return sb.ToString();
             }
         }
-        public bool TestRectInsects(Rect rect, System.Windows.Media.Visual ancestor)
+        public bool TestRectIntersects(Rect rect, System.Windows.Media.Visual ancestor)
         {
             if (_sampleButton == null) return false;
             // Needs ancestor to contain the button, otherwise TransformToAncestor throws; the rect

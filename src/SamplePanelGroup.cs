@@ -156,7 +156,7 @@ namespace MassLynxSampleMonitor
                 sampleCellInfos = Array.Empty<SampleCellInfo>();
             }
 
-            var listIndos = sampleCellInfos.ToArray();
+            var cellInfos = sampleCellInfos.ToArray();
             for (var p = 0; p < panelCount; p++)
             {
                 for (var r = 0; r < rowCount; r++)
@@ -166,7 +166,7 @@ namespace MassLynxSampleMonitor
                         // A short info list leaves the remaining cells at default, and extra
                         // entries are ignored. For example, 2×8×12 gives 192 cells, so 100 infos
                         // fill cells 1 to 100 and cells 101 to 192 start at default.
-                        var info = globalIndex >= listIndos.Length ? default : listIndos[globalIndex];
+                        var info = globalIndex >= cellInfos.Length ? default : cellInfos[globalIndex];
                         var cell = ConstructSampleCell(
                             panel: p + 1,
                             row: r + 1,
