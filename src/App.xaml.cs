@@ -22,7 +22,7 @@ public partial class App : Application, IDisposable
     /// Set to false after the first failed write; every later message is then dropped without being
     /// queued.
     /// </summary>
-    private static volatile bool _logerror = true;   // 日志发生错误时禁用
+    private static volatile bool _logEnabled = true;   // 日志发生错误时禁用
     private H.NotifyIcon.TaskbarIcon? _trayIcon;
     private MainWindow? _mainWindow;
     private Mutex? _appMutex;
@@ -40,7 +40,7 @@ public partial class App : Application, IDisposable
 
     public static void LogError(string message, Exception? ex = null)
     {
-        if (_logerror)
+        if (_logEnabled)
         {
             // 使用 ConcurrentQueue 保存后台任务，保证线程安全
             _logTasks.Enqueue(Task.Run(() =>
@@ -59,7 +59,7 @@ public partial class App : Application, IDisposable
                     }
                     catch (Exception log_ex)
                     {
-                        _logerror = false;
+                        _logEnabled = false;
                         
                         // Runs on a pool thread, so the message box is posted to the UI
                         // dispatcher.

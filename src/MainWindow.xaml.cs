@@ -695,10 +695,10 @@ namespace MassLynxSampleMonitor
             if (selectedCells.All(a => (!a.ExpireTime.HasValue)) && selectedCells.All(a => a.OccupyStatus == SampleStatus.Queued))
             {
                 //判断这是否是同一个SPL
-                var splIdentical = selectedCells.GroupBy(s => s.LockedSPL);
-                if (splIdentical.Count() == 1)
+                var splGroups = selectedCells.GroupBy(s => s.LockedSPL);
+                if (splGroups.Count() == 1)
                 {
-                    var splGroup = splIdentical.First();
+                    var splGroup = splGroups.First();
                     var splValue = splGroup.Key;
                     //判断这个序列已锁定数量
                     var countSelectedQueue = _samplePanels.Where(s => s.LockedSPL == splValue && s.ExpireTime.HasValue)
@@ -723,7 +723,7 @@ namespace MassLynxSampleMonitor
             }
         }
 
-        private void OnlyShowSelectedCellInfo(IEnumerable<SampleCell> sampleCells, string? showMaxCountTip = null)
+        private void OnlyShowSelectedCellInfo(IEnumerable<SampleCell> sampleCells, string? tip = null)
         {
             var message = new System.Text.StringBuilder();
             message.AppendLine((string)FindResource("InfoSelectedSampleInfo"));
@@ -744,10 +744,10 @@ namespace MassLynxSampleMonitor
                     break;
                 }
             }
-            if (!string.IsNullOrEmpty(showMaxCountTip))
+            if (!string.IsNullOrEmpty(tip))
             {
                 message.AppendLine();
-                message.AppendLine(showMaxCountTip);
+                message.AppendLine(tip);
             }
             MessageBox.Show(message.ToString(), (string)FindResource("TitleSelectedSampleInfo"));
         }

@@ -173,8 +173,8 @@ namespace MassLynxSampleMonitor
             // Needs ancestor to contain the button, otherwise TransformToAncestor throws; the rect
             // is in the ancestor's coordinates.
             var point = _sampleButton.TransformToAncestor(ancestor).Transform(new Point(0, 0));
-            var _rect = new Rect(point.X, point.Y, _sampleButton.ActualWidth, _sampleButton.ActualHeight);
-            return rect.IntersectsWith(_rect);
+            var buttonRect = new Rect(point.X, point.Y, _sampleButton.ActualWidth, _sampleButton.ActualHeight);
+            return rect.IntersectsWith(buttonRect);
         }
 
         private static readonly Regex _locationRegex = new Regex(@"^(\d+):([A-Z]),(\d+)$", RegexOptions.Compiled);

@@ -270,14 +270,14 @@ namespace MassLynxSampleMonitor
             // becomes 2.
             for (var i = 0; i < groups.Length; i++)
             {
-                var value = groups[i];
+                var splGroup = groups[i];
 
                 var index = i + 1;
-                OnSamplePanelSPLUpdated?.Invoke(this, new SampleCellSPLEventArgs(index, value));
+                OnSamplePanelSPLUpdated?.Invoke(this, new SampleCellSPLEventArgs(index, splGroup));
 
                 // Only cells inside a group get relabelled, so cells without an SPL keep whatever
                 // content they already show.
-                foreach (var cell in value)
+                foreach (var cell in splGroup)
                 {
                     cell.SampleButton.Content = index.ToString();
                     if (SampleCell.EnableAutoStateStyleUpdate)
