@@ -244,9 +244,8 @@ public partial class App : Application, IDisposable
                 return;
             }
 
-            var args = e.Args;
             // Exact, case-sensitive match on the argument.
-            RunWithTray = !args.Contains("--notray");
+            RunWithTray = !e.Args.Contains("--notray");
 
             InitializeApp();
 

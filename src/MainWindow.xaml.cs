@@ -214,8 +214,7 @@ namespace MassLynxSampleMonitor
 
         private void OnSampleButtonClick(object sender, RoutedEventArgs e)
         {
-            var androidButton = (Button)sender;
-            var cell = (SampleCell)androidButton.Tag;
+            var cell = (SampleCell)((Button)sender).Tag;
             HandleSelection([cell]);
         }
 

@@ -188,8 +188,7 @@ namespace MassLynxSampleMonitor
                 try
                 {
                     // 解析用层数和表格：1:A,2 -> [1, 'A', 2]
-                    int[] numbers = new int[3]{int.Parse(match.Groups[1].Value), match.Groups[2].Value[0] - 'A' + 1, int.Parse(match.Groups[3].Value) };
-                    return new SampleCellPosition(numbers[0], numbers[1], numbers[2]);
+                    return new SampleCellPosition(int.Parse(match.Groups[1].Value), match.Groups[2].Value[0] - 'A' + 1, int.Parse(match.Groups[3].Value));
                 }catch(Exception) { return null; }
             }
             return null;

@@ -304,7 +304,7 @@ public partial class SettingsWindow : Window
     private void Button_Click(object sender, RoutedEventArgs e)
     {
         MessageBox.Show($"{FindResource("AppName")} v{Assembly.GetExecutingAssembly().GetName().Version}\r\n" +
-            $"{(string)FindResource("HelpText")}");
+            $"{FindResource("HelpText")}");
     }
 
     private async void Window_Loaded(object sender, RoutedEventArgs e)
