@@ -125,7 +125,7 @@ public partial class App : Application, IDisposable
 
     private void ReadConfigFile()
     {
-        if (File.Exists("settings.json"))
+        if (File.Exists(ConfigSettings.SettingsFilePath))
         {
             try
             {

@@ -61,7 +61,7 @@ public partial class SettingsWindow : Window
     private async Task LoadSettings()
     {
         // 加载设置
-        if (File.Exists("settings.json"))
+        if (File.Exists(ConfigSettings.SettingsFilePath))
         {
             try
             {
@@ -177,7 +177,7 @@ public partial class SettingsWindow : Window
         {
             var json = JsonSerializer.Serialize(configSettings, new JsonSerializerOptions { WriteIndented = true });
             // Overwrites the whole file with the current values.
-            File.WriteAllText("settings.json", json);
+            File.WriteAllText(ConfigSettings.SettingsFilePath, json);
             return true;
         }
         catch (Exception ex)
